@@ -1,0 +1,11 @@
+namespace Oblatix.ManicTime.ServerWizard.ServerWizard.UpgradeValidation
+{
+  /// <summary>
+  /// Severity of a validation message.
+  /// </summary>
+  public enum ValidationMessageType
+  {
+    Error,
+    Warning,
+  }
+}

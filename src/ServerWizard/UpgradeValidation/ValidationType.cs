@@ -1,0 +1,13 @@
+namespace Oblatix.ManicTime.ServerWizard.ServerWizard.UpgradeValidation
+{
+  /// <summary>
+  /// Timeline problems found during upgrade validation.
+  /// </summary>
+  public enum ValidationType
+  {
+    DuplicateTimeline,
+    TimelineWithoutKey,
+    TimelineWithInvalidType,
+    TimelineWithInvalidClientVersion,
+  }
+}
