@@ -9,7 +9,7 @@ using Oblatix.ManicTime.ServerWizard.SetupLogs;
 
 namespace Oblatix.ManicTime.ServerWizard
 {
-  public class ManicTimeServerWizardModule : Module
+  public class ManicTimeServerWizardModule : Autofac.Module
   {
     protected override void Load(ContainerBuilder builder)
     {
@@ -31,6 +31,13 @@ namespace Oblatix.ManicTime.ServerWizard
       // registration, so this single shared instance wins.
       builder.RegisterType<ServerWizardViewModel>().SingleInstance();
       builder.RegisterType<SetupLog>().SingleInstance();
+
+      // One shared instance of each preloader, so a page awaits the load that ShellViewModel
+      // started.
+      builder.RegisterAssemblyTypes(Assembly.GetExecutingAssembly())
+        .Where(t => t.ImplementsInterface<IDataPreloader>())
+        .As<IDataPreloader>()
+        .SingleInstance();
     }
   }
 }

@@ -1,5 +1,5 @@
 using System;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -269,6 +269,14 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
             // Created lazily, with errors routed to the application log.
             get { return _serverConfiguration ?? (_serverConfiguration = new DynamicSettings(err => ApplicationLog.WriteError(err))); }
             set { _serverConfiguration = value; }
+        }
+
+        /// <summary>
+        /// The server configuration's value for the key, else its default.
+        /// </summary>
+        public static string GetServerConfigurationValue(string key)
+        {
+            return ServerConfiguration.GetValue(key) ?? DefaultSettings.GetDefaultValueEntry(key);
         }
 
         public static string UpgradeProvider { get; set; }

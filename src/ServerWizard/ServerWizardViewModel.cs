@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Oblatix.ManicTime.ServerWizard.Helpers;
 using Oblatix.ManicTime.ServerWizard.Infrastructure;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Ui;
 using Oblatix.ManicTime.ServerWizard.ServerWizard.UpgradeValidation;
@@ -355,9 +356,9 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard
 
         private void OnNavigateTo()
         {
-            // HelpInfo.HelpUrl is null for most messages. Process.Start is called here without a
-            // guard, so the view should only offer this command when a URL exists.
-            Process.Start(new ProcessStartInfo(HelpInfo.HelpUrl));
+            // HelpInfo.HelpUrl is null for most messages, so the view should only offer this
+            // command when a URL exists.
+            UrlHelper.OpenUrlInBrowser(HelpInfo.HelpUrl);
         }
     }
 }

@@ -233,7 +233,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard
             ApplicationLog.WriteError(ex);
             // Format argument 1 is the prefix and argument 0 is the message. For example, a
             // SqlException with inner message "Login failed" gives "Sql error : Login failed".
-            ErrorText = string.Format("{1}{0}", ex.GetInnerException().Message, ex is System.Data.SqlClient.SqlException ||
+            ErrorText = string.Format("{1}{0}", ex.GetInnerException().Message, ex is Microsoft.Data.SqlClient.SqlException ||
                                                                                 ex is Microsoft.SqlServer.Management.Common.ConnectionFailureException ||
                                                                                 ex is Microsoft.SqlServer.Management.Smo.FailedOperationException
                                                     ? "Sql error : "
@@ -250,7 +250,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard
             try
             {
                 // A failure to launch the URL is only logged and is not shown to the user.
-                Process.Start(url);
+                UrlHelper.OpenUrlInBrowser(url);
             }
             catch (Exception ex)
             {

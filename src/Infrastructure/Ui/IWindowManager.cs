@@ -36,7 +36,7 @@ namespace Oblatix.ManicTime.ServerWizard.Infrastructure.Ui
     /// <summary>
     /// Shows a non-modal window bound to a viewmodel using registered view model matching rules.
     /// </summary>
-    void Show<TViewModel>(object owner);
+    void Show<TViewModel>([CanBeNull] object owner = null);
     /// <summary>
     /// Same as above, with an icon.
     /// </summary>

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Windows.Controls;
 using System.Windows.Navigation;
+using Oblatix.ManicTime.ServerWizard.Helpers;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Ui;
 
 namespace Oblatix.ManicTime.ServerWizard.ServerWizard.HttpsSetup
@@ -20,7 +21,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.HttpsSetup
         /// </summary>
         private void Hyperlink_OnRequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+            UrlHelper.OpenUrlInBrowser(e.Uri.AbsoluteUri);
             e.Handled = true;
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Windows.Controls;
 using System.Windows.Navigation;
+using Oblatix.ManicTime.ServerWizard.Helpers;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Ui;
 
 namespace Oblatix.ManicTime.ServerWizard.ServerWizard.Initial
@@ -21,7 +22,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.Initial
         /// </summary>
         void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+            UrlHelper.OpenUrlInBrowser(e.Uri.AbsoluteUri);
             e.Handled = true;
         }
     }

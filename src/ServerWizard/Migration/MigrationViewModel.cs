@@ -8,6 +8,7 @@ using Oblatix.ManicTime.ServerWizard.CommonSettings;
 using Oblatix.ManicTime.ServerWizard.Helpers;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Logging;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Ui;
+using Oblatix.ManicTime.ServerWizard.ServerWizard.FeatureSelection;
 using Oblatix.ManicTime.ServerWizard.SetupLogs;
 
 namespace Oblatix.ManicTime.ServerWizard.ServerWizard.Migration
@@ -144,7 +145,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.Migration
                 // success. A failed step skips the rest, so the target folders are not touched
                 // after a failed migration.
                 var result = await PrepareTempDirectoryWrappedCall()
-                             && (CommonSetupHelper.SelectedFeature != SelectedFeature.UpgradeServer || await Task.Run(() => Migrate()) == 0)
+                             && (CommonSetupHelper.SelectedFeature != FeatureEnum.Upgrade || await Task.Run(() => Migrate()) == 0)
                              && await MoveTemporaryDirectoryToTargetDirectoryWrappedCall();
 
                 TristateMessageStatus = result

@@ -35,7 +35,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup
 
         private static string BuildWindowsAuthenticationConnectionString(string host, int port, string databaseName)
         {
-            var securityPart = $"Trusted_Connection=True;";
+            var securityPart = $"Integrated Security=true;";
             return $"{BuildBaseConnectionString(host, port, databaseName)} {securityPart}";
         }
 

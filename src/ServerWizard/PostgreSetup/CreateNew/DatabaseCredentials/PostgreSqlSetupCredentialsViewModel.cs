@@ -3,11 +3,9 @@ using System.Data.Common;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.ServerWizard.CommonSettings;
-using Oblatix.ManicTime.ServerWizard.DatabaseSetup;
 using Oblatix.ManicTime.ServerWizard.Helpers;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Logging;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Ui;
-using Oblatix.ManicTime.ServerWizard.ServerWizard.ServerSetup.CreateNew.ServerSetup;
 using Oblatix.ManicTime.ServerWizard.SetupLogs;
 using Npgsql;
 
@@ -334,11 +332,11 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup.CreateNew.Dat
                     cmd.ExecuteNonQuery();
                 }
             }
-            catch (NpgsqlException x) when (x.Code == "42P04")
+            catch (PostgresException x) when (x.SqlState == "42P04")
             {
                 SetupLog.WriteInfo($@"Database '{dbName}' already exists");
             }
-            catch (NpgsqlException x) when (x.Code == "42501")
+            catch (PostgresException x) when (x.SqlState == "42501")
             {
                 ShowError("Provided server login does not meet required permissions (create role, create database)");
                 MovePreviousPage();
@@ -370,7 +368,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup.CreateNew.Dat
                     cmd.ExecuteNonQuery();
                 }
             }
-            catch (NpgsqlException x) when (x.Code == "42710")
+            catch (PostgresException x) when (x.SqlState == "42710")
             {
                 // SQLSTATE 42710 means the role already exists. CREATE ROLE did not run, so the
                 // typed password was never applied. Reusing the role is allowed only if that
@@ -384,7 +382,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup.CreateNew.Dat
                     return false;
                 }
             }
-            catch (NpgsqlException x) when (x.Code == "42501")
+            catch (PostgresException x) when (x.SqlState == "42501")
             {
                 ShowError("Provided server login does not meet required permissions (create role, create database)");
                 MovePreviousPage();
@@ -442,11 +440,11 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup.CreateNew.Dat
                     conn.Dispose();
                 }
             }
-            catch (NpgsqlException x) when (x.Code == "42710")
+            catch (PostgresException x) when (x.SqlState == "42710")
             {
                 SetupLog.WriteInfo($@"User '{loginName}' already exists");
             }
-            catch (NpgsqlException x) when (x.Code == "42501")
+            catch (PostgresException x) when (x.SqlState == "42501")
             {
                 ShowError("Provided server login does not meet required permissions (create role, create database)");
                 MovePreviousPage();
