@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Oblatix.ManicTime.ServerWizard.CommonSettings;
 using Oblatix.ManicTime.ServerWizard.Helpers;
 using Oblatix.ManicTime.ServerWizard.ServerWizard;
@@ -28,11 +27,6 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
         private static void SetStatusSuccess(WizardPage page, string property)
         {
             page.GetType().GetProperty(property).SetValue(page, TristateMessageStatus.Success);
-        }
-
-        private static void SetPrivate(WizardPage page, string field, string value)
-        {
-            page.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, value);
         }
 
         [Fact]

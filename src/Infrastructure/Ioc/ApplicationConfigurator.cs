@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using Autofac;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Ui;
@@ -32,7 +31,7 @@ namespace Oblatix.ManicTime.ServerWizard.Infrastructure.Ioc
       builder.RegisterAssemblyTypes(assemblies).Where(t => t.ImplementsInterface<IModuleInitializer>()).As<IModuleInitializer>();
 
       var container = builder.Build();
-      container.Resolve<IEnumerable<IModuleInitializer>>().ToList().ForEach(i => i.Initialize());
+      container.Resolve<IEnumerable<IModuleInitializer>>().Each(i => i.Initialize());
 
       return container.Resolve<IServiceLocator>();
     }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using Oblatix.ManicTime.ServerWizard.Helpers;

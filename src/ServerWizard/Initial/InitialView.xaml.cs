@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using Oblatix.ManicTime.ServerWizard.Helpers;
