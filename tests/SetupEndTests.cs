@@ -72,7 +72,8 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
         [Fact]
         public void InstallerUpgradeGoesFromStructureCreationToTheFinalPage()
         {
-            WriteSettings(Target, "{\"web\":{\"host\":{\"portNumber\":\"8383\"}}}");
+            File.WriteAllText(Path.Combine(Target, ".install"), "");
+            WriteSettings(CommonSetupHelper.MsiConfigDir, "{\"web\":{\"host\":{\"portNumber\":\"8383\"}}}");
             BuildShell();
             // Only an "msiupgrade" argument chooses this path; it is built here as ShellViewModel
             // builds it.
