@@ -293,7 +293,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.Migration
         private int Migrate()
         {
             var exePath = System.IO.Path.Combine(CommonSetupHelper.MigratorDirectory, "ManicTimeServerMigrator.exe");
-            var arguments = $"migrate {CommonSetupHelper.MigrationConfigurationPath} -newlineinsteadprefercontinue";
+            var arguments = $"migrate \"{CommonSetupHelper.MigrationConfigurationPath}\" -newlineinsteadprefercontinue";
 
             var process = new Process
                 {
