@@ -92,6 +92,7 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
             {
                 var page = CreateDatabases("user password");
                 Assert.Equal(TristateMessageStatus.Success, page.TristateDatabaseCreationStatus);
+                Assert.False(page.DatabaseCredentialsEnabled);
 
                 CreateDatabases("user password");
                 Assert.Equal(TristateMessageStatus.Success, page.TristateDatabaseCreationStatus);
@@ -99,6 +100,7 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
 
                 CreateDatabases("another password");
                 Assert.Equal(TristateMessageStatus.Error, page.TristateDatabaseCreationStatus);
+                Assert.True(page.DatabaseCredentialsEnabled);
 
                 CreateDatabases("user password");
                 Assert.True(Apply(page));

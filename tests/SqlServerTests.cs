@@ -63,6 +63,7 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
             credentials.SetPassword("1234567");
             credentials.CreateDatabaseConnectionCommand.Execute(null);
             Assert.Equal(TristateMessageStatus.Error, credentials.TristateDatabaseCreationStatus);
+            Assert.True(credentials.DatabaseCredentialsEnabled);
             Assert.Equal("Password is too short.", credentials.ErrorText);
         }
 

@@ -48,6 +48,11 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup.CreateNew.Dat
             }
         }
 
+        public bool DatabaseCredentialsEnabled
+        {
+            get { return TristateDatabaseCreationStatus != TristateMessageStatus.Working && TristateDatabaseCreationStatus != TristateMessageStatus.Success; }
+        }
+
         public string DatabaseName
         {
             get { return _databaseName; }

@@ -43,6 +43,11 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.CreateNew.Databas
             }
         }
 
+        public bool DatabaseCredentialsEnabled
+        {
+            get { return TristateDatabaseCreationStatus != TristateMessageStatus.Working && TristateDatabaseCreationStatus != TristateMessageStatus.Success; }
+        }
+
         public string DatabaseName
         {
             get { return _databaseName; }
