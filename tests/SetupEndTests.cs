@@ -60,6 +60,7 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
             WaitFor(() => page.TristateMessageStatus == TristateMessageStatus.Error && !page.IsProcessing);
             Assert.Contains("exit code 2", page.ErrorText);
             Assert.True(page.RetryCommand.CanExecute);
+            page.TaskCancellationCommand.Execute(null);
             Assert.False(Apply(page));
 
             CommonSetupHelper.ServerConfiguration = CommonSetupHelper.ServerConfiguration.Update("database.connectionString", "Server=.");
@@ -67,6 +68,19 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
             WaitFor(() => page.TristateMessageStatus == TristateMessageStatus.Success && !page.IsProcessing);
             Assert.True(Apply(page));
             Assert.Equal(typeof(FinalViewModel), page.GetNextPage());
+        }
+
+        [Fact]
+        public void AServerCommandEndsHoweverMuchTheServerPrints()
+        {
+            var server = Path.Combine(WorkDir, "ManicTimeServer.exe");
+            File.Copy(Path.Combine(Target, "ManicTimeServer.exe"), server);
+            File.WriteAllText(server, "#!/bin/sh\nhead -c 1000000 /dev/zero | tr '\\0' x\nexit 3\n");
+
+            var run = CommonSetupHelper.ExecuteManicTimeServerCommand(WorkDir, "updatedatabase");
+
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(3, run.Result);
         }
 
         [Fact]

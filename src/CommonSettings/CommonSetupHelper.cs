@@ -205,7 +205,7 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
         {
             // The /K plus "& exit" form runs the command and then closes the shell; the call
             // blocks until cmd exits.
-            var pathToTargetCmd = new Process
+            using var pathToTargetCmd = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -225,7 +225,7 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
                                                                     CancellationToken cancellationToken = new CancellationToken())
         {
             var targetManicTime = Path.Combine(dir, "ManicTimeServer.exe");
-            var manicTimeServer = new Process
+            using var manicTimeServer = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -239,10 +239,10 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
                 }
             };
             manicTimeServer.Start();
-            // Output is redirected but never read.
+            // The output is read and dropped, so the server program never stalls on a full pipe.
+            manicTimeServer.BeginOutputReadLine();
             await WaitForExitAsync(manicTimeServer, cancellationToken);
             var exitCode = manicTimeServer.ExitCode;
-            manicTimeServer.Dispose();
             return exitCode;
         }
 
@@ -253,10 +253,11 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
             process.EnableRaisingEvents = true;
             process.Exited += (sender, args) => tcs.TrySetResult(null);
             // A default token is never registered, so the task then completes only on process
-            // exit.
+            // exit. The registration ends with the task, so a later cancel finds nothing to do.
             if (cancellationToken != default(CancellationToken))
             {
-                cancellationToken.Register(tcs.SetCanceled);
+                var registration = cancellationToken.Register(() => tcs.TrySetCanceled());
+                tcs.Task.ContinueWith(task => registration.Dispose());
             }
             return tcs.Task;
         }
