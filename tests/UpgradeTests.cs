@@ -95,6 +95,8 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
         {
             File.WriteAllText(Path.Combine(Target, ".install"), "");
             WriteOldConfiguration(CommonSetupHelper.MsiConfigDir, "9090");
+            // A copy that an earlier run left, which this run replaces.
+            File.WriteAllText(Path.Combine(CommonSetupHelper.MsiConfigDir, "ManicTimeServer.exe.old.config"), "<assemblyBinding");
             BuildShell();
             CommonSetupHelper.SelectedFeature = FeatureEnum.Upgrade;
             CommonSetupHelper.ServerConfiguration = new DynamicSettings("{\"web\":{\"host\":{\"portNumber\":\"9090\"}}}", null);
@@ -114,7 +116,7 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
             Assert.Contains("100%", page.ManicTimeServerOutput);
             Assert.Contains("migrated", page.ManicTimeServerOutput);
             Assert.True(File.Exists(Path.Combine(CommonSetupHelper.TargetDataDir, "ManicTimeCore.db")));
-            Assert.True(File.Exists(Path.Combine(CommonSetupHelper.MsiConfigDir, "ManicTimeServer.exe.old.config")));
+            Assert.Contains("9090", File.ReadAllText(Path.Combine(CommonSetupHelper.MsiConfigDir, "ManicTimeServer.exe.old.config")));
             Assert.Contains("9090", File.ReadAllText(Path.Combine(CommonSetupHelper.MsiConfigDir, "ManicTimeServerSettings.json")));
             Assert.True(Apply(page));
         }
@@ -146,7 +148,7 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
         [Fact]
         public void AFailingMigratorEndsInErrorAndOffersAnotherRun()
         {
-            MigratorPrints("cannot migrate", 3);
+            MigratorPrints("cannot migrate {source}", 3);
             WriteOldConfiguration(Target, "9090");
             BuildShell();
             CommonSetupHelper.SelectedFeature = FeatureEnum.Upgrade;
@@ -155,7 +157,7 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
             page.ViewAttached(View);
             WaitFor(() => page.TristateMessageStatus == TristateMessageStatus.Error && !page.IsProcessing);
 
-            Assert.Contains("cannot migrate", page.ManicTimeServerOutput);
+            Assert.Contains("cannot migrate {source}", page.ManicTimeServerOutput);
             Assert.True(page.RemigrateCommand.CanExecute);
             Assert.False(Apply(page));
         }

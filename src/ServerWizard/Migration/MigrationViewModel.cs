@@ -262,7 +262,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.Migration
                 var configFilePath = CommonSetupHelper.OldConfigurationFile(CommonSetupHelper.TempOldServerConfigurationDir);
                 if (configFilePath != null)
                 {
-                    System.IO.File.Move(configFilePath, System.IO.Path.Combine(CommonSetupHelper.TargetConfigDir, "ManicTimeServer.exe.old.config"));
+                    System.IO.File.Move(configFilePath, System.IO.Path.Combine(CommonSetupHelper.TargetConfigDir, "ManicTimeServer.exe.old.config"), true);
                 }
                 // File.Move does not overwrite an existing file. The settings file deleted above
                 // leaves room for this one.
@@ -310,9 +310,9 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.Migration
                 };
 
             WriteManicTimeServerOutput("Running '{0}' with argument '{1}'", exePath, arguments);
-            // Each stdout line is shown as it arrives. e.Data is null when the stream closes, and
-            // WriteManicTimeServerOutput ignores null.
-            process.OutputDataReceived += (sender, e) => WriteManicTimeServerOutput(e.Data);
+            // Each stdout line is shown as it arrives, as text and not as a format string. e.Data
+            // is null when the stream closes, and nothing is written then.
+            process.OutputDataReceived += (sender, e) => { if (e.Data != null) WriteManicTimeServerOutput("{0}", e.Data); };
             process.Start();
             // Must follow Start. Reading asynchronously keeps the redirected pipe drained, so the
             // child does not stall on a full buffer while WaitForExit waits.
