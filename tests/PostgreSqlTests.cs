@@ -3,6 +3,7 @@ using System.IO;
 using Npgsql;
 using Oblatix.ManicTime.ServerWizard.CommonSettings;
 using Oblatix.ManicTime.ServerWizard.Helpers;
+using Oblatix.ManicTime.ServerWizard.Infrastructure.Settings;
 using Oblatix.ManicTime.ServerWizard.ServerWizard;
 using Oblatix.ManicTime.ServerWizard.ServerWizard.FeatureSelection;
 using Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup.AlreadyCreated;
@@ -90,11 +91,11 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
             Assert.True(Apply(PageOf<PostgreSqlSetupCreateNewViewModel>()));
             try
             {
-                var page = CreateDatabases("user password");
+                var page = CreateDatabases("user;pass=word");
                 Assert.Equal(TristateMessageStatus.Success, page.TristateDatabaseCreationStatus);
                 Assert.False(page.DatabaseCredentialsEnabled);
 
-                CreateDatabases("user password");
+                CreateDatabases("user;pass=word");
                 Assert.Equal(TristateMessageStatus.Success, page.TristateDatabaseCreationStatus);
                 Assert.Contains($"Database '{_prefix}Core' already exists", SetupLogText);
 
@@ -102,13 +103,14 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
                 Assert.Equal(TristateMessageStatus.Error, page.TristateDatabaseCreationStatus);
                 Assert.True(page.DatabaseCredentialsEnabled);
 
-                CreateDatabases("user password");
+                CreateDatabases("user;pass=word");
                 Assert.True(Apply(page));
-                var settings = File.ReadAllText(Path.Combine(CommonSetupHelper.TargetConfigDir, "ManicTimeServerSettings.json"));
-                Assert.Contains("\"provider\": \"PostgreSql\"", settings);
-                Assert.Contains($"Database={_prefix}Reports; User Id={_prefix}User; Password=user password;", settings);
+                var settings = new DynamicSettings(File.ReadAllText(Path.Combine(CommonSetupHelper.TargetConfigDir, "ManicTimeServerSettings.json")), null);
+                Assert.Equal("PostgreSql", settings.GetValue("database.provider"));
+                var reports = new NpgsqlConnectionStringBuilder(settings.GetValue("reporting.database.connectionString"));
+                Assert.Equal((_prefix + "Reports", _prefix + "User", "user;pass=word"), (reports.Database, reports.Username, reports.Password));
                 Assert.Contains("Password=***;", SetupLogText);
-                Assert.DoesNotContain("user password", SetupLogText);
+                Assert.DoesNotContain("pass=word", SetupLogText);
 
                 var existing = PageOf<PostgreSqlSetupAlreadyCreatedViewModel>();
                 CommonSetupHelper.SelectedFeature = FeatureEnum.Upgrade;
@@ -116,7 +118,7 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
                 existing.Host = Host;
                 existing.Port = Port;
                 existing.SqlServerUsername = _prefix + "User";
-                existing.SetSqlServerPassword("user password");
+                existing.SetSqlServerPassword("user;pass=word");
                 existing.DatabaseName = _prefix + "Core";
                 existing.ReportDatabaseName = _prefix + "Missing";
                 existing.ValidateSqlServerConnectionCommand.Execute(null);

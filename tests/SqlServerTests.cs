@@ -1,7 +1,9 @@
 using System.IO;
 using System.Linq;
+using Microsoft.Data.SqlClient;
 using Oblatix.ManicTime.ServerWizard.CommonSettings;
 using Oblatix.ManicTime.ServerWizard.Helpers;
+using Oblatix.ManicTime.ServerWizard.Infrastructure.Settings;
 using Oblatix.ManicTime.ServerWizard.ServerWizard;
 using Oblatix.ManicTime.ServerWizard.ServerWizard.FeatureSelection;
 using Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated;
@@ -106,17 +108,18 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
         {
             CommonSetupHelper.Server = "db.example";
             var page = Attached<SqlSetupCredentialsViewModel>();
-            page.SetPassword("secret password");
+            page.SetPassword("secret;password=x");
             SetStatusSuccess(page, nameof(page.TristateDatabaseCreationStatus));
 
             Assert.True(Apply(page));
 
-            var settings = File.ReadAllText(Path.Combine(CommonSetupHelper.TargetConfigDir, "ManicTimeServerSettings.json"));
-            Assert.Contains("\"provider\": \"MsSql\"", settings);
-            Assert.Contains("Server=db.example; Database=ManicTimeCore; User Id=ManicTimeUser; Password=secret password;", settings);
-            Assert.Contains("Database=ManicTimeReports;", settings);
+            var settings = new DynamicSettings(File.ReadAllText(Path.Combine(CommonSetupHelper.TargetConfigDir, "ManicTimeServerSettings.json")), null);
+            Assert.Equal("MsSql", settings.GetValue("database.provider"));
+            var core = new SqlConnectionStringBuilder(settings.GetValue("database.connectionString"));
+            Assert.Equal(("db.example", "ManicTimeCore", "ManicTimeUser", "secret;password=x"), (core.DataSource, core.InitialCatalog, core.UserID, core.Password));
+            Assert.Equal("ManicTimeReports", new SqlConnectionStringBuilder(settings.GetValue("reporting.database.connectionString")).InitialCatalog);
             Assert.Contains("Password=***;", SetupLogText);
-            Assert.DoesNotContain("secret password", SetupLogText);
+            Assert.DoesNotContain("secret", SetupLogText);
         }
 
         [Fact]
@@ -125,16 +128,17 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
             CommonSetupHelper.SelectedFeature = FeatureEnum.Upgrade;
             var page = Attached<SqlSetupAlreadyCreatedViewModel>();
             WaitFor(() => page.IsServerListLoaded);
-            page.SetSqlServerPassword("secret password");
+            page.SetSqlServerPassword("secret;password=x");
             SetStatusSuccess(page, nameof(page.TristateConnectionValidationStatus));
 
             Assert.True(Apply(page));
 
-            var migration = File.ReadAllText(CommonSetupHelper.MigrationConfigurationPath);
-            Assert.Contains("\"provider\": \"MsSql\"", migration);
-            Assert.Contains(@"Server=.\\SQLEXPRESS; Database=ManicTimeCore; User Id=ManicTimeUser; Password=secret password;", migration);
+            var migration = new DynamicSettings(File.ReadAllText(CommonSetupHelper.MigrationConfigurationPath), null);
+            Assert.Equal("MsSql", migration.GetValue("target.provider"));
+            var target = new SqlConnectionStringBuilder(migration.GetValue("target.connectionString"));
+            Assert.Equal((@".\SQLEXPRESS", "ManicTimeCore", "ManicTimeUser", "secret;password=x"), (target.DataSource, target.InitialCatalog, target.UserID, target.Password));
             Assert.Equal("MsSql", CommonSetupHelper.ServerConfiguration.GetValue("reporting.database.provider"));
-            Assert.DoesNotContain("secret password", SetupLogText);
+            Assert.DoesNotContain("secret", SetupLogText);
         }
     }
 }

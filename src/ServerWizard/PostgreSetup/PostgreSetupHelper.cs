@@ -5,8 +5,8 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup
     public static class PostgreSetupHelper
     {
         /// <summary>
-        /// Values are inserted verberim, so a value containing ';' or '=' ends its key early and
-        /// can add or override keys.
+        /// The host and database name are inserted verbatim; the user name and password go
+        /// through the connection string builder, which quotes a value containing ';' or '='.
         /// </summary>
         public static string BuildConnectionString(
             string host,
@@ -28,9 +28,8 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup
 
         private static string BuildUserAuthenticationConnectionString(string host, int port, string databaseName, string username, string password)
         {
-            var securityPart = $"User Id={username}; Password={password};";
-            // Example: Host=db; Port=5432; Database=mt; SSL Mode=Prefer; User Id=u; Password=p;
-            return $"{BuildBaseConnectionString(host, port, databaseName)} {securityPart}";
+            // Example: Host=db;Port=5432;Database=mt;SSL Mode=Prefer;Username=u;Password=p
+            return new NpgsqlConnectionStringBuilder(BuildBaseConnectionString(host, port, databaseName)) { Username = username, Password = password }.ConnectionString;
         }
 
         private static string BuildWindowsAuthenticationConnectionString(string host, int port, string databaseName)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Management;
 using System.ServiceProcess;
 using System.Threading.Tasks;
+using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using Oblatix.ManicTime.ServerWizard.CommonSettings;
@@ -434,11 +435,11 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated
             // server, login and password.
             string connectionString = IsWindowsAuthentication
                 ? $"Server={GetServerChoice}; Database={DatabaseName}; Trusted_Connection=True;"
-                : $"Server={GetServerChoice}; Database={DatabaseName}; User Id={SqlServerUsername}; Password={_sqlServerPassword};";
+                : new SqlConnectionStringBuilder { DataSource = GetServerChoice, InitialCatalog = DatabaseName, UserID = SqlServerUsername, Password = _sqlServerPassword }.ConnectionString;
 
             string reportConnectionString = IsWindowsAuthentication
                 ? $"Server={GetServerChoice}; Database={ReportDatabaseName}; Trusted_Connection=True;"
-                : $"Server={GetServerChoice}; Database={ReportDatabaseName}; User Id={SqlServerUsername}; Password={_sqlServerPassword};";
+                : new SqlConnectionStringBuilder { DataSource = GetServerChoice, InitialCatalog = ReportDatabaseName, UserID = SqlServerUsername, Password = _sqlServerPassword }.ConnectionString;
 
             const string provider = "MsSql";
 
@@ -470,8 +471,8 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated
                 if (!isUpgrade) CommonSetupHelper.SaveServerConfiguration();
 
 
-                // The log masks everything after "Password="; for example "...; Password=abc;" is
-                // logged as "...; Password=***;". Windows strings contain no "Password=", so they
+                // The log masks everything after "Password="; for example "...;Password=abc" is
+                // logged as "...;Password=***;". Windows strings contain no "Password=", so they
                 // are logged unchanged.
                 var pi = connectionString.LastIndexOf("Password=", System.StringComparison.InvariantCulture);
                 SetupLog.WriteInfo("Set configuration entry [database.provider=\"MsSql\"]");

@@ -466,8 +466,8 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup.CreateNew.Dat
 
         private bool ModifyConfigurationFile(bool isUpgrade)
         {
-            var connection = $"Host={CommonSetupHelper.Server}; Port={CommonSetupHelper.ServerPort}; Database={DatabaseName}; User Id={Username}; Password={_password};";
-            var reportsConnection = $"Host={CommonSetupHelper.Server}; Port={CommonSetupHelper.ServerPort}; Database={ReportsDatabaseName}; User Id={Username}; Password={_password};";
+            var connection = new NpgsqlConnectionStringBuilder { Host = CommonSetupHelper.Server, Port = CommonSetupHelper.ServerPort, Database = DatabaseName, Username = Username, Password = _password }.ConnectionString;
+            var reportsConnection = new NpgsqlConnectionStringBuilder { Host = CommonSetupHelper.Server, Port = CommonSetupHelper.ServerPort, Database = ReportsDatabaseName, Username = Username, Password = _password }.ConnectionString;
             const string provider = "PostgreSql";
 
             try
@@ -504,7 +504,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup.CreateNew.Dat
                 }
 
                 // Masks the password before logging. Everything after "Password=" is replaced with
-                // ***. For example, "...; Password=abc;" is logged as "...; Password=***;". If the
+                // ***. For example, "...;Password=abc" is logged as "...;Password=***;". If the
                 // marker is missing, the string is logged as is.
                 var index = connection.LastIndexOf("Password=", StringComparison.InvariantCulture);
 

@@ -394,8 +394,8 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.CreateNew.Databas
         /// </summary>
         private bool ModifyConfigurationFile(bool isUpgrade)
         {
-            string connectionString = $"Server={CommonSetupHelper.Server}; Database={DatabaseName}; User Id={Username}; Password={_password};";
-            string reportsConnectionString = $"Server={CommonSetupHelper.Server}; Database={ReportsDatabaseName}; User Id={Username}; Password={_password};";
+            string connectionString = new SqlConnectionStringBuilder { DataSource = CommonSetupHelper.Server, InitialCatalog = DatabaseName, UserID = Username, Password = _password }.ConnectionString;
+            string reportsConnectionString = new SqlConnectionStringBuilder { DataSource = CommonSetupHelper.Server, InitialCatalog = ReportsDatabaseName, UserID = Username, Password = _password }.ConnectionString;
 
             string provider = "MsSql";
             try
@@ -429,9 +429,9 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.CreateNew.Databas
                     CommonSetupHelper.SaveServerConfiguration();
                 }
 
-                // The connection string always contains "Password=", so the index is positive and
-                // everything after the key is masked as "***;". For example, "...User Id=u;
-                // Password=secret123;" is logged as "...User Id=u; Password=***;". Keep this
+                // The connection string always ends with "Password=", so the index is positive and
+                // everything after the key is masked as "***;". For example, "...User ID=u;
+                // Password=secret123" is logged as "...User ID=u;Password=***;". Keep this
                 // masking if the string layout changes, or the password ends up in the setup log.
                 int passwordIndex = connectionString.LastIndexOf("Password=", StringComparison.InvariantCulture);
                 SetupLog.WriteInfo("Set configuration entry [database.provider=\"MsSql\"]");
