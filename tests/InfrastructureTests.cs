@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using Oblatix.ManicTime.ServerWizard.CommonSettings;
 using Oblatix.ManicTime.ServerWizard.Helpers;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Settings;
 using Xunit;
@@ -46,6 +47,16 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
             Assert.Equal("kept", File.ReadAllText(Path.Combine(target, "b.db")));
             Assert.True(DirectoryHelper.PathEquals(target + Path.DirectorySeparatorChar, target));
             Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void AServiceProgramMatchesItsOwnFolderAndNoOther()
+        {
+            var folder = CommonSetupHelper.TargetManicTimeServerDirectory;
+            var service = new WindowsServiceInfo("ManicTimeServer", Path.Combine(folder, "ManicTimeServer.exe"), "", null);
+
+            Assert.True(service.PathEquals(folder));
+            Assert.False(service.PathEquals(CommonSetupHelper.TargetSetupDirectory));
         }
     }
 }

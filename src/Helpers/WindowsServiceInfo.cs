@@ -31,9 +31,9 @@ namespace Oblatix.ManicTime.ServerWizard.Helpers
                 return path == otherPath;
             }
 
-            // Both paths must exist on disk; any missing one makes the result false even for
-            // identical strings.
-            if (!File.Exists(path) || !File.Exists(otherPath))
+            // Both paths must exist on disk, as files or folders; any missing one makes the result
+            // false even for identical strings.
+            if (!System.IO.Path.Exists(path) || !System.IO.Path.Exists(otherPath))
             {
                 return false;
             }
