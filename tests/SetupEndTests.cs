@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using Oblatix.ManicTime.ServerWizard.CommonSettings;
 using Oblatix.ManicTime.ServerWizard.Helpers;
 using Oblatix.ManicTime.ServerWizard.Infrastructure.Settings;
@@ -71,7 +72,7 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
         }
 
         [Fact]
-        public void AServerCommandEndsHoweverMuchTheServerPrints()
+        public async Task AServerCommandEndsHoweverMuchTheServerPrints()
         {
             var server = Path.Combine(WorkDir, "ManicTimeServer.exe");
             File.Copy(Path.Combine(Target, "ManicTimeServer.exe"), server);
@@ -79,8 +80,8 @@ namespace Oblatix.ManicTime.ServerWizard.Tests
 
             var run = CommonSetupHelper.ExecuteManicTimeServerCommand(WorkDir, "updatedatabase");
 
-            Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
-            Assert.Equal(3, run.Result);
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.Equal(3, await run);
         }
 
         [Fact]
