@@ -429,10 +429,10 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.CreateNew.Databas
                     CommonSetupHelper.SaveServerConfiguration();
                 }
 
-                // The connection string always ends with "Password=", so the index is positive and
-                // everything after the key is masked as "***;". For example, "...User ID=u;
-                // Password=secret123" is logged as "...User ID=u;Password=***;". Keep this
-                // masking if the string layout changes, or the password ends up in the setup log.
+                // The connection string always contains "Password=", so the index is positive and
+                // everything after the key is masked as "***;". For example,
+                // "...User ID=u;Password=secret123" is logged as "...User ID=u;Password=***;". Keep
+                // this masking if the string layout changes, or the password ends up in the setup log.
                 int passwordIndex = connectionString.LastIndexOf("Password=", StringComparison.InvariantCulture);
                 SetupLog.WriteInfo("Set configuration entry [database.provider=\"MsSql\"]");
                 SetupLog.WriteInfo("Set configuration entry [database.connectionString=\"{0}\"]",
