@@ -135,7 +135,7 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
 
         public static string SourceConfigDir { get { return IsSourceMsi ? MsiConfigDir : SourceManicTimeServerDirectory; } }
 
-        private static string _tempDataPathWithGuid;
+        private static string _tempDataPathWithRandomName;
 
         public static string TempConfigDir
         {
@@ -143,13 +143,13 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
             {
                 // The random folder name is chosen once per process so repeated reads point to the
                 // same temp tree.
-                if (_tempDataPathWithGuid == null)
+                if (_tempDataPathWithRandomName == null)
                 {
-                    _tempDataPathWithGuid = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+                    _tempDataPathWithRandomName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                 }
                 // For non-MSI targets there is no temp copy; the temp path is the real target
                 // config folder.
-                return IsTargetMsi ? Path.Combine(_tempDataPathWithGuid, "ManicTime", "Server") : TargetConfigDir;
+                return IsTargetMsi ? Path.Combine(_tempDataPathWithRandomName, "ManicTime", "Server") : TargetConfigDir;
             }
         }
 
@@ -205,7 +205,7 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
         {
             // The /K plus "& exit" form runs the command and then closes the shell; the call
             // blocks until cmd exits.
-            using var pathToTargetCmd = new Process
+            using var cmd = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -217,19 +217,19 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
                     WorkingDirectory = workingDir
                 }
             };
-            pathToTargetCmd.Start();
-            pathToTargetCmd.WaitForExit();
+            cmd.Start();
+            cmd.WaitForExit();
         }
 
         public static async Task<int> ExecuteManicTimeServerCommand(string dir, string argument,
                                                                     CancellationToken cancellationToken = new CancellationToken())
         {
-            var targetManicTime = Path.Combine(dir, "ManicTimeServer.exe");
+            var manicTimeServerPath = Path.Combine(dir, "ManicTimeServer.exe");
             using var manicTimeServer = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
-                    FileName = targetManicTime,
+                    FileName = manicTimeServerPath,
                     UseShellExecute = false,
                     Verb = "runas",
                     Arguments = argument,

@@ -28,7 +28,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard
       return _isLoaded;
     }
 
-    private void _OnDataLoaded(object result)
+    private void RaiseDataLoaded(object result)
     {
       _isLoaded = true;
       _result = result;
@@ -45,7 +45,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard
 
       _loadingTask = Task.Run(loadingAction, _cancellationTokenSource.Token);
 
-      _OnDataLoaded(await _loadingTask);
+      RaiseDataLoaded(await _loadingTask);
     }
 
     public void CancelLoadingData()

@@ -244,7 +244,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard
             if (CurrentWizardPage != sender) return;
 
             IsBusy = e.IsBusyValue;
-            BusyText = e.IsBusyText;
+            BusyText = e.BusyText;
         }
 
         private void ProcessingStatusChanged(object sender, bool e)

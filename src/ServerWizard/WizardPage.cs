@@ -96,7 +96,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard
                 OnPropertyChanged("BusyText");
                 // A non-empty BusyText means busy. Setting null or an empty string clears the busy
                 // overlay.
-                BusyStatusChanged(this, new BusyStatusEventArgs { IsBusyValue = !string.IsNullOrEmpty(_busyText), IsBusyText = _busyText });
+                BusyStatusChanged(this, new BusyStatusEventArgs { IsBusyValue = !string.IsNullOrEmpty(_busyText), BusyText = _busyText });
             }
         }
 
@@ -274,7 +274,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard
         public class BusyStatusEventArgs : EventArgs
         {
             public bool IsBusyValue { get; set; }
-            public string IsBusyText { get; set; }
+            public string BusyText { get; set; }
         }
 
         public class ErrorStatusEventArgs : EventArgs

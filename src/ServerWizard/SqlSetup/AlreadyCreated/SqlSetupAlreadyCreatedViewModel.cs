@@ -80,7 +80,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated
         /// A picked list item wins; otherwise the free text typed into the server box is used as
         /// the server name.
         /// </summary>
-        public string GetServerChoice => SelectedServer?.Key ?? SelectedServerText;
+        public string ServerChoice => SelectedServer?.Key ?? SelectedServerText;
 
         public string[] AuthenticationOptions
         {
@@ -325,7 +325,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated
                 }
             }
 
-            // The typed text is checked even when a list item is selected, because GetServerChoice
+            // The typed text is checked even when a list item is selected, because ServerChoice
             // prefers the selected item's key.
             if (string.IsNullOrEmpty(SelectedServerText) || SelectedServerText == "(Loading)")
             {
@@ -356,7 +356,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated
             {
                 // A non-pooled connection with no automatic disconnect stays open across both
                 // database checks and is closed explicitly in finally.
-                ServerConnection smoCon = new ServerConnection(GetServerChoice)
+                ServerConnection smoCon = new ServerConnection(ServerChoice)
                 {
                     NonPooledConnection = true,
                     AutoDisconnectMode = AutoDisconnectMode.NoAutoDisconnect
@@ -434,12 +434,12 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated
             // Both connection strings differ only in the database name and are built from the same
             // server, login and password.
             string connectionString = IsWindowsAuthentication
-                ? $"Server={GetServerChoice}; Database={DatabaseName}; Trusted_Connection=True;"
-                : new SqlConnectionStringBuilder { DataSource = GetServerChoice, InitialCatalog = DatabaseName, UserID = SqlServerUsername, Password = _sqlServerPassword }.ConnectionString;
+                ? $"Server={ServerChoice}; Database={DatabaseName}; Trusted_Connection=True;"
+                : new SqlConnectionStringBuilder { DataSource = ServerChoice, InitialCatalog = DatabaseName, UserID = SqlServerUsername, Password = _sqlServerPassword }.ConnectionString;
 
             string reportConnectionString = IsWindowsAuthentication
-                ? $"Server={GetServerChoice}; Database={ReportDatabaseName}; Trusted_Connection=True;"
-                : new SqlConnectionStringBuilder { DataSource = GetServerChoice, InitialCatalog = ReportDatabaseName, UserID = SqlServerUsername, Password = _sqlServerPassword }.ConnectionString;
+                ? $"Server={ServerChoice}; Database={ReportDatabaseName}; Trusted_Connection=True;"
+                : new SqlConnectionStringBuilder { DataSource = ServerChoice, InitialCatalog = ReportDatabaseName, UserID = SqlServerUsername, Password = _sqlServerPassword }.ConnectionString;
 
             const string provider = "MsSql";
 
@@ -474,14 +474,14 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated
                 // The log masks everything after "Password="; for example "...;Password=abc" is
                 // logged as "...;Password=***;". Windows strings contain no "Password=", so they
                 // are logged unchanged.
-                var pi = connectionString.LastIndexOf("Password=", System.StringComparison.InvariantCulture);
+                var passwordIndex = connectionString.LastIndexOf("Password=", System.StringComparison.InvariantCulture);
                 SetupLog.WriteInfo("Set configuration entry [database.provider=\"MsSql\"]");
-                SetupLog.WriteInfo("Set configuration entry [database.connectionString=\"{0}\"]", pi > 0 ? connectionString.Substring(0, pi + "Password=".Length) + "***;" : connectionString);
+                SetupLog.WriteInfo("Set configuration entry [database.connectionString=\"{0}\"]", passwordIndex > 0 ? connectionString.Substring(0, passwordIndex + "Password=".Length) + "***;" : connectionString);
                 SetupLog.WriteInfo($"Set configuration entry [database.name=\"{DatabaseName}\"]");
 
-                pi = reportConnectionString.LastIndexOf("Password=", System.StringComparison.InvariantCulture);
+                passwordIndex = reportConnectionString.LastIndexOf("Password=", System.StringComparison.InvariantCulture);
                 SetupLog.WriteInfo("Set configuration entry [target.provider=\"MsSql\"]");
-                SetupLog.WriteInfo("Set configuration entry [target.connectionString=\"{0}\"]", pi > 0 ? reportConnectionString.Substring(0, pi + "Password=".Length) + "***;" : reportConnectionString);
+                SetupLog.WriteInfo("Set configuration entry [target.connectionString=\"{0}\"]", passwordIndex > 0 ? reportConnectionString.Substring(0, passwordIndex + "Password=".Length) + "***;" : reportConnectionString);
                 SetupLog.WriteInfo($"Set configuration entry [database.name=\"{ReportDatabaseName}\"]");
 
             }

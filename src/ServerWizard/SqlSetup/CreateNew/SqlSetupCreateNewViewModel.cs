@@ -63,7 +63,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.CreateNew
             }
         }
 
-        public string GetServerChoice => SelectedServer?.Key ?? SelectedServerText;
+        public string ServerChoice => SelectedServer?.Key ?? SelectedServerText;
 
         public string[] AuthenticationOptions { get; } = { "Windows Authentication", "SQL Server Authentication" };
 
@@ -137,7 +137,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.CreateNew
                 return false;
             }
 
-            CommonSetupHelper.Server = GetServerChoice;
+            CommonSetupHelper.Server = ServerChoice;
             CommonSetupHelper.DatabaseIsWindowsAuthentication = IsWindowsAuthentication;
             CommonSetupHelper.ServerUsername = IsWindowsAuthentication ? null : SqlServerUsername;
             CommonSetupHelper.ServerPassword = IsWindowsAuthentication ? null : _sqlServerPassword;
@@ -226,7 +226,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.CreateNew
                 return;
             }
 
-            var server = new Server(new ServerConnection(GetServerChoice)
+            var server = new Server(new ServerConnection(ServerChoice)
             {
                 NonPooledConnection = true,
                 AutoDisconnectMode = AutoDisconnectMode.NoAutoDisconnect
