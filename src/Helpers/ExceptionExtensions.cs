@@ -4,16 +4,16 @@ namespace Oblatix.ManicTime.ServerWizard.Helpers
 {
     public static class ExceptionExtensions
     {
-    /// <summary>
-    /// The innermost exception of the chain, or the exception itself where it has none.
-    /// </summary>
-    public static Exception GetInnerException(this Exception exception)
-    {
-        while (exception.InnerException != null)
+        /// <summary>
+        /// The innermost exception of the chain, or the exception itself where it has none.
+        /// </summary>
+        public static Exception GetInnerException(this Exception exception)
         {
-        exception = exception.InnerException;
+            while (exception.InnerException != null)
+            {
+                exception = exception.InnerException;
+            }
+            return exception;
         }
-        return exception;
-    }
     }
 }
