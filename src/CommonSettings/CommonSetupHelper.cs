@@ -242,8 +242,7 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
             // The output is read and dropped, so the server program never stalls on a full pipe.
             manicTimeServer.BeginOutputReadLine();
             await WaitForExitAsync(manicTimeServer, cancellationToken);
-            var exitCode = manicTimeServer.ExitCode;
-            return exitCode;
+            return manicTimeServer.ExitCode;
         }
 
         private static Task WaitForExitAsync(Process process,

@@ -247,10 +247,8 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard
             BusyText = e.BusyText;
         }
 
-        private void ProcessingStatusChanged(object sender, bool e)
+        private void ProcessingStatusChanged(object sender, bool isProcessing)
         {
-            var isProcessing = e;
-
             if (CurrentWizardPage != sender) return;
 
             // While the current page is processing, both navigation commands are disabled. They

@@ -34,8 +34,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.PostgreSetup
 
         private static string BuildWindowsAuthenticationConnectionString(string host, int port, string databaseName)
         {
-            var securityPart = $"Integrated Security=true;";
-            return $"{BuildBaseConnectionString(host, port, databaseName)} {securityPart}";
+            return $"{BuildBaseConnectionString(host, port, databaseName)} Integrated Security=true;";
         }
 
         private static string BuildBaseConnectionString(string host, int port, string databaseName)

@@ -13,8 +13,8 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.UpgradeValidation
 			InitializeComponent();
 
 			// Creating the coordinator with this view is enough to wire the view to its view
-			// model. The local variable is not used after this.
-			var coordinator = new ViewModelCoordinator(this);
+			// model.
+			new ViewModelCoordinator(this);
 		}
 	}
 }

@@ -240,10 +240,9 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated
                 EnumerableRowCollection<DataRow> enumServers;
                 try
                 {
-                    var servers = await _sqlDataPreloader.AwaitResult();
                     // The cast throws if the preloader yields any other type, and that lands in
                     // the catch below.
-                    enumServers = (EnumerableRowCollection<DataRow>)servers;
+                    enumServers = (EnumerableRowCollection<DataRow>)await _sqlDataPreloader.AwaitResult();
                 }
                 catch (Exception ex)
                 {
@@ -302,13 +301,12 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.SqlSetup.AlreadyCreated
             TristateConnectionValidationStatus = TristateMessageStatus.Working;
 
             BusyText = "Validating connection";
-            var sqlServerPassword = _sqlServerPassword;
 
             if (!IsWindowsAuthentication)
             {
                 // Password length is checked only for SQL Server authentication; for example, 7
                 // characters are rejected and 8 pass.
-                if (string.IsNullOrEmpty(sqlServerPassword) || sqlServerPassword.Length < 8)
+                if (string.IsNullOrEmpty(_sqlServerPassword) || _sqlServerPassword.Length < 8)
                 {
                     ShowError("Password is too short.");
                     TristateConnectionValidationStatus = TristateMessageStatus.Error;
