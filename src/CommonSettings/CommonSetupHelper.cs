@@ -77,17 +77,17 @@ namespace Oblatix.ManicTime.ServerWizard.CommonSettings
 
         public static string SourceNewServerConfigurationPath
         {
-            get { return GetSourceNewServerConfigurationPath(SourceConfigDir); }
+            get { return GetNewServerConfigurationPath(SourceConfigDir); }
         }
 
         public static string TempNewServerConfigurationPath
         {
-            get { return GetSourceNewServerConfigurationPath(TempConfigDir); }
+            get { return GetNewServerConfigurationPath(TempConfigDir); }
         }
 
-        public static string GetSourceNewServerConfigurationPath(string sourceManicTimeServerDir)
+        public static string GetNewServerConfigurationPath(string configDir)
         {
-            return Path.Combine(sourceManicTimeServerDir, "ManicTimeServerSettings.json");
+            return Path.Combine(configDir, "ManicTimeServerSettings.json");
         }
 
         public static string SourceOldServerConfigurationDir { get { return SourceConfigDir; } }

@@ -81,7 +81,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.FeatureSelection
             {
                 FoundFeature = FeatureEnum.ServiceUpgrade;
             }
-            else if (File.Exists(CommonSetupHelper.GetSourceNewServerConfigurationPath(CommonSetupHelper.TargetConfigDir)))
+            else if (File.Exists(CommonSetupHelper.GetNewServerConfigurationPath(CommonSetupHelper.TargetConfigDir)))
             {
                 FoundFeature = FeatureEnum.UseExisting;
             }
@@ -136,7 +136,7 @@ namespace Oblatix.ManicTime.ServerWizard.ServerWizard.FeatureSelection
                 else
                 {
                     var settingsPath = CommonSetupHelper.SelectedFeature == FeatureEnum.UseExisting
-                        ? CommonSetupHelper.GetSourceNewServerConfigurationPath(CommonSetupHelper.TargetConfigDir)
+                        ? CommonSetupHelper.GetNewServerConfigurationPath(CommonSetupHelper.TargetConfigDir)
                         : CommonSetupHelper.SourceNewServerConfigurationPath;
                     CommonSetupHelper.ServerConfiguration = new DynamicSettings(File.ReadAllText(settingsPath), err => ApplicationLog.WriteError(err));
                 }
